@@ -111,7 +111,7 @@ namespace UniLib.Modules.GasSensorH2.Tests
         }
 
         [Fact]
-        public void GetDataAnswersOnlyTheConfiguredKeyOnceARead()
+        public void GetDataAnswersOnlyTheConfiguredKeyAfterAReading()
         {
             StartSensor("24577=125");
             GasSensorH2Module module = Init(new GasSensorH2Cfg());
