@@ -127,6 +127,7 @@ namespace UniLib.Modules.GasSensorH2
                 // failed connect throws into the catch below.
                 if(tcpClient==null || !tcpClient.Connected)
                 {
+                    tcpClient?.Dispose();
                     CreateMasterTCPNModbus();
                 }
                 if (modbus != null)
