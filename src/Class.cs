@@ -64,7 +64,7 @@ namespace UniLib.Modules.GasSensorH2
     public class GasSensorH2Equipment
     {
         public bool State;
-        public GasSensorH2Cfg tempHumidityCfg=new GasSensorH2Cfg();
+        public GasSensorH2Cfg gasSensorH2Cfg=new GasSensorH2Cfg();
         SerialPort serialPort;
         IModbusMaster modbus=null;
 
@@ -78,7 +78,7 @@ namespace UniLib.Modules.GasSensorH2
         void CreateMasterTCPNModbus()
         {
             IModbusFactory factory = new ModbusFactory();
-            tcpClient = new TcpClient(tempHumidityCfg.ModbusCfg.Ip,tempHumidityCfg.ModbusCfg.port);
+            tcpClient = new TcpClient(gasSensorH2Cfg.ModbusCfg.Ip,gasSensorH2Cfg.ModbusCfg.port);
             this.modbus = factory.CreateMaster(tcpClient);
             this.modbus.Transport.ReadTimeout = 5000;
             this.modbus.Transport.Retries = 3;
@@ -88,7 +88,7 @@ namespace UniLib.Modules.GasSensorH2
         void CreateMasterCOMNModbus()
         {
            
-            this.serialPort = new SerialPort(tempHumidityCfg.SerialPortCfg.portName, tempHumidityCfg.SerialPortCfg.baudRate, tempHumidityCfg.SerialPortCfg.parity, tempHumidityCfg.SerialPortCfg.dataBits, tempHumidityCfg.SerialPortCfg.stopBits);
+            this.serialPort = new SerialPort(gasSensorH2Cfg.SerialPortCfg.portName, gasSensorH2Cfg.SerialPortCfg.baudRate, gasSensorH2Cfg.SerialPortCfg.parity, gasSensorH2Cfg.SerialPortCfg.dataBits, gasSensorH2Cfg.SerialPortCfg.stopBits);
             this.serialPort.Open();
             Log.Error("端口打开成功");
 
@@ -103,9 +103,9 @@ namespace UniLib.Modules.GasSensorH2
         {
             try
             {
-                if (tempHumidityCfg == null)
+                if (gasSensorH2Cfg == null)
                 {
-                    tempHumidityCfg = new GasSensorH2Cfg();
+                    gasSensorH2Cfg = new GasSensorH2Cfg();
                 }
                 CreateMasterTCPNModbus();
             }
@@ -135,11 +135,11 @@ namespace UniLib.Modules.GasSensorH2
                     // Digits and Unit are read from fixed registers 8241 and 8240 every poll, not
                     // from configuration. Only the concentration uses startAddress and
                     // numberOfPoints.
-                    Digits = modbus.ReadHoldingRegisters(tempHumidityCfg.ModbusCfg.slaveAddress, 8241, 1)[0];
-                    Unit = modbus.ReadHoldingRegisters(tempHumidityCfg.ModbusCfg.slaveAddress, 8240, 1)[0];
+                    Digits = modbus.ReadHoldingRegisters(gasSensorH2Cfg.ModbusCfg.slaveAddress, 8241, 1)[0];
+                    Unit = modbus.ReadHoldingRegisters(gasSensorH2Cfg.ModbusCfg.slaveAddress, 8240, 1)[0];
                     // Buffer is replaced only after all three reads succeed. A partial failure
                     // leaves the previous Buffer in place.
-                    Buffer = modbus.ReadHoldingRegisters(tempHumidityCfg.ModbusCfg.slaveAddress, tempHumidityCfg.ModbusCfg.startAddress, tempHumidityCfg.ModbusCfg.numberOfPoints);
+                    Buffer = modbus.ReadHoldingRegisters(gasSensorH2Cfg.ModbusCfg.slaveAddress, gasSensorH2Cfg.ModbusCfg.startAddress, gasSensorH2Cfg.ModbusCfg.numberOfPoints);
                     return true;
 
                 }
@@ -165,7 +165,7 @@ namespace UniLib.Modules.GasSensorH2
                 {
                     // When disabled, State keeps its last value and no reads are made, but the
                     // loop keeps sleeping for the configured interval.
-                    if (tempHumidityCfg.enable)
+                    if (gasSensorH2Cfg.enable)
                     {
                         State = ModbusRW();
                         if (State && DataChanged != null)
@@ -181,7 +181,7 @@ namespace UniLib.Modules.GasSensorH2
                 }
                 // interval is in milliseconds here, so 5000 means one poll about every 5 s, plus
                 // the time taken by the reads.
-                Thread.Sleep(tempHumidityCfg.ModbusCfg.interval);
+                Thread.Sleep(gasSensorH2Cfg.ModbusCfg.interval);
 
             }
         }
@@ -189,7 +189,7 @@ namespace UniLib.Modules.GasSensorH2
 
     public class GasSensorH2Module : IModule
     {
-        public GasSensorH2Equipment tempHumidityEquipment;
+        public GasSensorH2Equipment gasSensorH2Equipment;
 
         public ISysCtrl SysCtrl { get; set; }
         public IModule Parent { get; set; }
@@ -209,12 +209,12 @@ namespace UniLib.Modules.GasSensorH2
                 // Only the key equal to the configured H2 name gives a value. Any other key, or no
                 // reading yet, returns null.
                 DataStruct data = new DataStruct() { Name = key, Set = double.NaN, State = DataState.Disabled };
-                GasSensorH2Value gasSensorH2Value = GetTempHumidityValue();
+                GasSensorH2Value gasSensorH2Value = GetGasSensorH2Value();
                 if (gasSensorH2Value != null)
                 {
                     // Matching uses the configurable name text, so renaming H2 in the XML changes
                     // the key that callers must use.
-                    if (key == tempHumidityEquipment.tempHumidityCfg.H2)
+                    if (key == gasSensorH2Equipment.gasSensorH2Cfg.H2)
                     {
                         data.Value = gasSensorH2Value.H2;
                         return data;
@@ -263,20 +263,20 @@ namespace UniLib.Modules.GasSensorH2
             try
             {
                 _sysCfg = sysCfg;
-                tempHumidityEquipment = new GasSensorH2Equipment();
+                gasSensorH2Equipment = new GasSensorH2Equipment();
                 // An existing file is read as the configuration. Otherwise the defaults are
                 // written out, so the next start reads them back.
                 if (File.Exists(sysCfg))
                 {
-                    tempHumidityEquipment.tempHumidityCfg = mConfig.XmlRead<GasSensorH2Cfg>(sysCfg, false);
+                    gasSensorH2Equipment.gasSensorH2Cfg = mConfig.XmlRead<GasSensorH2Cfg>(sysCfg, false);
                 }
                 else
                 {
-                    mConfig.XmlWrite(sysCfg, tempHumidityEquipment.tempHumidityCfg);
+                    mConfig.XmlWrite(sysCfg, gasSensorH2Equipment.gasSensorH2Cfg);
                 }
                 // The callback is wired after the configuration is loaded, and polling only starts
                 // later in Run.
-                tempHumidityEquipment.DataChanged = EquipmentDataChanged;
+                gasSensorH2Equipment.DataChanged = EquipmentDataChanged;
                 StateChanged?.Invoke(this);
                 return true;
             }
@@ -292,14 +292,14 @@ namespace UniLib.Modules.GasSensorH2
             try
             {
                 // When nobody is subscribed the reading is not evaluated, so the over-limit check
-                // in GetTempHumidityValue also runs on GetData calls from outside.
+                // in GetGasSensorH2Value also runs on GetData calls from outside.
                 if (DataChanged == null)
                 {
                     return;
                 }
 
                 List<DataStruct> data = new List<DataStruct>();
-                DataStruct d1 = GetData(sender.tempHumidityCfg.H2);
+                DataStruct d1 = GetData(sender.gasSensorH2Cfg.H2);
                 if (d1 != null)
                 {
                     data.Add(d1);
@@ -312,21 +312,21 @@ namespace UniLib.Modules.GasSensorH2
             }
         }
 
-        public GasSensorH2Value GetTempHumidityValue()
+        public GasSensorH2Value GetGasSensorH2Value()
         {
             try
             {
-                if (tempHumidityEquipment != null)
+                if (gasSensorH2Equipment != null)
                 {
                     // Buffer stays null until the first successful read, and the method returns
                     // null until then. GetData then also returns null.
-                    if (tempHumidityEquipment.Buffer != null)
+                    if (gasSensorH2Equipment.Buffer != null)
                     {
                         GasSensorH2Value value = new GasSensorH2Value();
                         // State reflects the last poll result. Buffer keeps the last successful
                         // reading, so after a failed poll this can report "断开" together with an
                         // old concentration.
-                        if (tempHumidityEquipment.State)
+                        if (gasSensorH2Equipment.State)
                         {
                             value.State = "已连接";
                         }
@@ -337,16 +337,16 @@ namespace UniLib.Modules.GasSensorH2
                         // Raw register scaled by the digit count read from register 8241: a raw
                         // 125 with Digits 2 gives 1.25. Digits is read from the device each poll,
                         // so the scale follows the sensor's own setting.
-                        value.H2 = tempHumidityEquipment.Buffer[0] / Math.Pow(10, tempHumidityEquipment.Digits);
-                        value.Unit = (MeasurementUnit)tempHumidityEquipment.Unit;
+                        value.H2 = gasSensorH2Equipment.Buffer[0] / Math.Pow(10, gasSensorH2Equipment.Digits);
+                        value.Unit = (MeasurementUnit)gasSensorH2Equipment.Unit;
                         // Alarming needs IsError set and a reading strictly above Max. A reading
                         // equal to Max does not alarm.
-                        if (tempHumidityEquipment.tempHumidityCfg.IsError && value.H2 > tempHumidityEquipment.tempHumidityCfg.Max)
+                        if (gasSensorH2Equipment.gasSensorH2Cfg.IsError && value.H2 > gasSensorH2Equipment.gasSensorH2Cfg.Max)
                         {
                             // The alarm path runs only while the current method is not the
                             // configured safety method. Once that method is loaded, later
                             // over-limit readings do not stop the system or reload it again.
-                            if (MtdInterface.GetInstance().CurMtd.Name != tempHumidityEquipment.tempHumidityCfg.MethodName)
+                            if (MtdInterface.GetInstance().CurMtd.Name != gasSensorH2Equipment.gasSensorH2Cfg.MethodName)
                             {
                                 // The error is raised only when no matching H2OverMax entry is
                                 // already active, so repeated polls above the limit do not add
@@ -361,7 +361,7 @@ namespace UniLib.Modules.GasSensorH2
                                 Thread.Sleep(200);
                                 SysCtrl.Stop();
                                 MtdValues mtdValues = MtdInterface.GetInstance().
-                                    LoadFromName(tempHumidityEquipment.tempHumidityCfg.MethodName, true);
+                                    LoadFromName(gasSensorH2Equipment.gasSensorH2Cfg.MethodName, true);
                                 MtdInterface.GetInstance().Apply(mtdValues);
                             }
                         }
@@ -389,12 +389,12 @@ namespace UniLib.Modules.GasSensorH2
         {
             try
             {
-                if (tempHumidityEquipment != null)
+                if (gasSensorH2Equipment != null)
                 {
                     // Initialization swallows connect errors, and the loop retries the connection
                     // on each poll.
-                    tempHumidityEquipment.Initialization();
-                    Task.Run(tempHumidityEquipment.UploadData);
+                    gasSensorH2Equipment.Initialization();
+                    Task.Run(gasSensorH2Equipment.UploadData);
                 }
             }
             catch (Exception exp)
@@ -422,9 +422,9 @@ namespace UniLib.Modules.GasSensorH2
         }
         public string GetPortName()
         {
-            if (tempHumidityEquipment != null)
+            if (gasSensorH2Equipment != null)
             {
-                return tempHumidityEquipment.tempHumidityCfg.SerialPortCfg.portName;
+                return gasSensorH2Equipment.gasSensorH2Cfg.SerialPortCfg.portName;
             }
             return "";
         }
@@ -440,11 +440,11 @@ namespace UniLib.Modules.GasSensorH2
         }
         public bool SetCfg(string portName)
         {
-            if (tempHumidityEquipment != null)
+            if (gasSensorH2Equipment != null)
             {
-                tempHumidityEquipment.tempHumidityCfg.SerialPortCfg.portName = portName;
+                gasSensorH2Equipment.gasSensorH2Cfg.SerialPortCfg.portName = portName;
                 // Each setter rewrites the whole configuration to the file that was given to Init.
-                mConfig.XmlWrite(_sysCfg, tempHumidityEquipment.tempHumidityCfg);
+                mConfig.XmlWrite(_sysCfg, gasSensorH2Equipment.gasSensorH2Cfg);
                 return true;
             }
             return false;
@@ -452,10 +452,10 @@ namespace UniLib.Modules.GasSensorH2
 
         public bool SetCfg(bool enable)
         {
-            if (tempHumidityEquipment != null)
+            if (gasSensorH2Equipment != null)
             {
-                tempHumidityEquipment.tempHumidityCfg.enable = enable;
-                mConfig.XmlWrite(_sysCfg, tempHumidityEquipment.tempHumidityCfg);
+                gasSensorH2Equipment.gasSensorH2Cfg.enable = enable;
+                mConfig.XmlWrite(_sysCfg, gasSensorH2Equipment.gasSensorH2Cfg);
                 return true;
             }
             return false;
@@ -463,9 +463,9 @@ namespace UniLib.Modules.GasSensorH2
 
         public bool GetEnable()
         {
-            if(tempHumidityEquipment != null)
+            if(gasSensorH2Equipment != null)
             {
-                return tempHumidityEquipment.tempHumidityCfg.enable;
+                return gasSensorH2Equipment.gasSensorH2Cfg.enable;
             }
             return false;
         }

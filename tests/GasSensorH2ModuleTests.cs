@@ -105,7 +105,7 @@ namespace UniLib.Modules.GasSensorH2.Tests
             GasSensorH2Module module = Init(new GasSensorH2Cfg());
             module.Run();
             Assert.Equal("氢气浓度", Published(1.25).Name);
-            GasSensorH2Value value = module.GetTempHumidityValue();
+            GasSensorH2Value value = module.GetGasSensorH2Value();
             Assert.Equal("已连接", value.State);
             Assert.Equal(MeasurementUnit.ppm, value.Unit);
         }
@@ -186,9 +186,9 @@ namespace UniLib.Modules.GasSensorH2.Tests
             Published(1.25);
             // The stand-in answers exception 02 for an address it does not hold. After a failed
             // poll the module waits 30 s before it reports State false.
-            module.tempHumidityEquipment.tempHumidityCfg.ModbusCfg.startAddress = 0x6002;
-            Assert.True(SpinWait.SpinUntil(() => !module.tempHumidityEquipment.State, 40000));
-            GasSensorH2Value value = module.GetTempHumidityValue();
+            module.gasSensorH2Equipment.gasSensorH2Cfg.ModbusCfg.startAddress = 0x6002;
+            Assert.True(SpinWait.SpinUntil(() => !module.gasSensorH2Equipment.State, 40000));
+            GasSensorH2Value value = module.GetGasSensorH2Value();
             Assert.Equal("断开", value.State);
             Assert.Equal(1.25, value.H2);
         }
